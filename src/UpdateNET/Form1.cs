@@ -916,6 +916,7 @@ namespace UpdateNET
                     GC.KeepAlive(mutex);
 
                     // ミューテックスを開放します
+                    mutex.ReleaseMutex();
                     mutex.Close();
                 }
                 return result;
@@ -929,6 +930,7 @@ namespace UpdateNET
                     GC.KeepAlive(mutex);
 
                     // ミューテックスを開放します
+                    mutex.ReleaseMutex();
                     mutex.Close();
                 }
 
