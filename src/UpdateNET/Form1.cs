@@ -148,7 +148,7 @@ namespace UpdateNET
             this.Name = "Form1";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "アップデート";
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Shown += new EventHandler(this.Form1_Shown);
             this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
             this.ResumeLayout(false);
         }
@@ -293,8 +293,8 @@ namespace UpdateNET
             return CopyBinary(br, bw, size);
         }
 
-        // フォームがロードされたとき
-        private void Form1_Load(object sender, EventArgs e)
+        // フォームが表示されたとき
+        private void Form1_Shown(object sender, EventArgs e)
         {
             // 非同期処理を開始します
             backgroundWorker1.RunWorkerAsync();

@@ -32,6 +32,7 @@ namespace UpdateNET.Tests
             }
             List<string> messages = new List<string>();
             List<Form> answered = new List<Form>();
+            bool offUIThread = false;
             Timer timer = new Timer();
             timer.Interval = 50;
             timer.Tick += delegate
@@ -42,6 +43,7 @@ namespace UpdateNET.Tests
                     {
                         continue;
                     }
+                    offUIThread |= form.InvokeRequired;
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (text != null)
                     {
@@ -66,6 +68,7 @@ namespace UpdateNET.Tests
                 timer.Dispose();
                 File.Delete(DatPath);
             }
+            Assert.False(offUIThread, "a dialog ran off the UI thread");
             return messages;
         }
 
