@@ -655,6 +655,12 @@ namespace UpdateNET
                             }
                             else
                             {
+                                // 元のファイルパスで無いとき、使われなくなったテンプファイルを消す
+                                if (srcFilePath != filePath)
+                                {
+                                    CopyFileData.Delete(srcFilePath);
+                                }
+
                                 // テンプファイルパスへのアップデート
                                 srcFilePath = updateFilePath;
 

@@ -11,23 +11,24 @@ namespace UpdateNET.Tests
     // J1、J2 アップデートの適用とフォルダの推奨
     public class UpdateTests
     {
-        // 最新、2 つの書き換え、新規作成のファイルを持つコンテンツ
+        // 最新、1 つと 3 つ続きの書き換え、新規作成のファイルを持つコンテンツ
         private static byte[] FourFiles(string folder)
         {
             return Dat.Package(Dat.Content("ツール", "", Dat.NoCheck, Dat.Fixed(folder),
                 Dat.File("same.txt", "current", Dat.Record("old", Dat.New("current"))),
                 Dat.File("patch.txt", "Hello Brave World", Dat.Record("Hello World",
                     Dat.Copy(0, 6), Dat.New("Brave "), Dat.Copy(6, 5))),
-                Dat.File("two.txt", "CCAAAABBBB",
+                Dat.File("three.txt", "CCAAAABBBBD",
                     Dat.Record("AAAA", Dat.Copy(0, 4), Dat.New("BBBB")),
-                    Dat.Record("AAAABBBB", Dat.New("CC"), Dat.Copy(0, 8))),
+                    Dat.Record("AAAABBBB", Dat.New("CC"), Dat.Copy(0, 8)),
+                    Dat.Record("CCAAAABBBB", Dat.Copy(0, 10), Dat.New("D"))),
                 Dat.File("new.txt", "created", Dat.Record(null, Dat.New("created")))));
         }
 
         [Fact]
         public void AppliesEveryFileThenFindsNothingToDo()
         {
-            string folder = Updater.Folder("same.txt", "current", "patch.txt", "Hello World", "two.txt", "AAAA");
+            string folder = Updater.Folder("same.txt", "current", "patch.txt", "Hello World", "three.txt", "AAAA");
             string[] temps = Updater.TempFiles();
             List<SelectFolderForm> forms = new List<SelectFolderForm>();
             List<string> messages = Updater.Run(FourFiles(folder), delegate { return DialogResult.Yes; },
@@ -38,7 +39,7 @@ namespace UpdateNET.Tests
             Assert.Equal(string.Format(Resources.SelectDataFolderInformFormat, "ツール", ""), forms[0].Info);
             Assert.Equal("current", File.ReadAllText(Path.Combine(folder, "same.txt")));
             Assert.Equal("Hello Brave World", File.ReadAllText(Path.Combine(folder, "patch.txt")));
-            Assert.Equal("CCAAAABBBB", File.ReadAllText(Path.Combine(folder, "two.txt")));
+            Assert.Equal("CCAAAABBBBD", File.ReadAllText(Path.Combine(folder, "three.txt")));
             Assert.Equal("created", File.ReadAllText(Path.Combine(folder, "new.txt")));
             Assert.Equal(temps, Updater.TempFiles());
 
