@@ -7,8 +7,6 @@ namespace UpdateNET.Properties
     {
         private static global::System.Resources.ResourceManager resourceMan;
 
-        private static global::System.Globalization.CultureInfo resourceCulture;
-
         internal Resources()
         {
         }
@@ -25,70 +23,64 @@ namespace UpdateNET.Properties
             }
         }
 
-        internal static global::System.Globalization.CultureInfo Culture
-        {
-            get { return resourceCulture; }
-            set { resourceCulture = value; }
-        }
-
         internal static string CancelInform
         {
-            get { return ResourceManager.GetString("CancelInform", resourceCulture); }
+            get { return ResourceManager.GetString("CancelInform"); }
         }
 
         internal static string Caption
         {
-            get { return ResourceManager.GetString("Caption", resourceCulture); }
+            get { return ResourceManager.GetString("Caption"); }
         }
 
         internal static string InvalidSrcFileFormat
         {
-            get { return ResourceManager.GetString("InvalidSrcFileFormat", resourceCulture); }
+            get { return ResourceManager.GetString("InvalidSrcFileFormat"); }
         }
 
         internal static string NotFoundUpdateFile
         {
-            get { return ResourceManager.GetString("NotFoundUpdateFile", resourceCulture); }
+            get { return ResourceManager.GetString("NotFoundUpdateFile"); }
         }
 
         internal static string SelectDataFolderInformFormat
         {
-            get { return ResourceManager.GetString("SelectDataFolderInformFormat", resourceCulture); }
+            get { return ResourceManager.GetString("SelectDataFolderInformFormat"); }
         }
 
         internal static string SelectExeFolderInformFormat
         {
-            get { return ResourceManager.GetString("SelectExeFolderInformFormat", resourceCulture); }
+            get { return ResourceManager.GetString("SelectExeFolderInformFormat"); }
         }
 
         internal static string UpdateCancel
         {
-            get { return ResourceManager.GetString("UpdateCancel", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateCancel"); }
         }
 
         internal static string UpdateEnd
         {
-            get { return ResourceManager.GetString("UpdateEnd", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateEnd"); }
         }
 
         internal static string UpdateFailure
         {
-            get { return ResourceManager.GetString("UpdateFailure", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateFailure"); }
         }
 
         internal static string UpdateFileInfoFormat
         {
-            get { return ResourceManager.GetString("UpdateFileInfoFormat", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateFileInfoFormat"); }
         }
 
         internal static string UpdateInformFormat
         {
-            get { return ResourceManager.GetString("UpdateInformFormat", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateInformFormat"); }
         }
 
         internal static string UpdateSuccess
         {
-            get { return ResourceManager.GetString("UpdateSuccess", resourceCulture); }
+            get { return ResourceManager.GetString("UpdateSuccess"); }
         }
     }
 }
