@@ -265,8 +265,8 @@ namespace UpdateNET
                     dumpSize = bufferSize;
                 }
 
-                // ダンプするサイズ分ダイレクト読み込みします
-                br.Read(buffers, 0, (int)dumpSize);
+                // ダンプするサイズ分ダイレクト読み込みし、読めたサイズをダンプするサイズにします
+                dumpSize = br.Read(buffers, 0, (int)dumpSize);
 
                 // ダンプするサイズ分ダイレクト書き込みします
                 bw.Write(buffers, 0, (int)dumpSize);
@@ -343,6 +343,9 @@ namespace UpdateNET
                                     InvokeOpenMessageBox(errorMessage, MessageBoxButtons.OK
                                         , MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                                 }
+
+                                // ミューテックスを閉じます
+                                mutex.Close();
 
                                 // アップデートをキャンセルする
                                 return UpdateResult.Cancel;
@@ -780,6 +783,9 @@ namespace UpdateNET
                                 // レジストリパスを返します
                                 srcFolderPath = value as string;
                             }
+
+                            // レジストリを閉じます
+                            registory.Close();
                         }
                         break;
                     }
@@ -870,6 +876,14 @@ namespace UpdateNET
                 // リザルトが正常終了でないとき
                 if (result != UpdateResult.Success)
                 {
+                    // ミューテックスがあったとき
+                    if (mutex != null)
+                    {
+                        // ミューテックスを開放します
+                        mutex.ReleaseMutex();
+                        mutex.Close();
+                    }
+
                     // リザルトを返します
                     return result;
                 }
@@ -1112,6 +1126,9 @@ namespace UpdateNET
                     break;
             }
 
+            // アップデートファイルを閉じます
+            br.Close();
+
             // インプレースアップデート結果の有無に関わらず、コピーファイルを消します
             DeleteFile(copyFileDataList);
 
@@ -1135,7 +1152,18 @@ namespace UpdateNET
         // 非同期処理が終了したとき
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            ResultData result = e.Result as ResultData;
+            ResultData result;
+
+            // 非同期処理で例外が発生したとき
+            if (e.Error != null)
+            {
+                // 失敗とします
+                result = new ResultData(Properties.Resources.UpdateFailure, MessageBoxIcon.Error);
+            }
+            else
+            {
+                result = e.Result as ResultData;
+            }
 
             OpenMessageBox(result.Message, result.Icon);
 

@@ -115,7 +115,12 @@ namespace Utility
                 {
                     folderPath += fileRankDatas[i] + Path.DirectorySeparatorChar;
                 }
-                return folderPath += fileRankDatas[fileRankDatas.Length - 1];
+                // 最後のランクが飛ばしたランクでないとき
+                if (invalidDstRank < fileRankDatas.Length)
+                {
+                    folderPath += fileRankDatas[fileRankDatas.Length - 1];
+                }
+                return folderPath;
             }
         }
 
@@ -183,7 +188,11 @@ namespace Utility
                 {
                     folderPath += srcFolderRankDatas[i] + Path.DirectorySeparatorChar;
                 }
-                folderPath += srcFolderRankDatas[srcFolderRankDatas.Length - 1];
+                // 一致しないデータが残るとき
+                if (match < srcFolderRankDatas.Length)
+                {
+                    folderPath += srcFolderRankDatas[srcFolderRankDatas.Length - 1];
+                }
             }
             // 基準フォルダが全て一致したとき
             else
@@ -193,7 +202,16 @@ namespace Utility
                 {
                     folderPath += srcFolderRankDatas[i] + Path.DirectorySeparatorChar;
                 }
-                folderPath += srcFolderRankDatas[srcFolderRankDatas.Length - 1];
+                // 一致しないデータが残るとき
+                if (match < srcFolderRankDatas.Length)
+                {
+                    folderPath += srcFolderRankDatas[srcFolderRankDatas.Length - 1];
+                }
+                else
+                {
+                    // 基準フォルダそのものです
+                    folderPath = ".";
+                }
             }
 
             return folderPath;
@@ -248,8 +266,8 @@ namespace Utility
                         size = bufferSize;
                     }
 
-                    // ダイレクト読み込みします
-                    br.Read(buffers, 0, (int)size);
+                    // ダイレクト読み込みし、読めたデータ数をサイズにします
+                    size = br.Read(buffers, 0, (int)size);
 
                     // ダイレクト読み込みしたデータ数ループします
                     for (int i = 0; i < size; i++)
@@ -263,7 +281,7 @@ namespace Utility
                         // チェックサムを生成します
                         checkSum = checkSum + dat;
                     }
-                    bufferIndex += bufferSize;
+                    bufferIndex += size;
                 }
             }
         }

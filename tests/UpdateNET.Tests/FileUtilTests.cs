@@ -14,6 +14,10 @@ namespace UpdateNET.Tests
             Assert.Equal("/home/a/c", FileUtil.RelativityToDirect("./c", "/home/a"));
             Assert.Equal("../b/c", FileUtil.DirectToRelativity("/home/b/c", "/home/a"));
             Assert.Equal("c/d", FileUtil.DirectToRelativity("/home/a/c/d", "/home/a"));
+            // 同じフォルダと上のフォルダ
+            Assert.Equal(".", FileUtil.DirectToRelativity("/home/a", "/home/a"));
+            Assert.Equal("../", FileUtil.DirectToRelativity("/home", "/home/a"));
+            Assert.Equal("/home/", FileUtil.RelativityToDirect("..", "/home/a"));
             Assert.Equal("x", FileUtil.RelativityToDirect("x", ""));
             Assert.Equal("/home/a", FileUtil.DirectToRelativity("/home/a", ""));
         }

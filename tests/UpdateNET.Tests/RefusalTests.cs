@@ -108,6 +108,7 @@ namespace UpdateNET.Tests
         [InlineData("size")]
         [InlineData("type")]
         [InlineData("check")]
+        [InlineData("truncated")]
         public void BrokenPackageFailsAndChangesNothing(string broken)
         {
             string folder = Updater.Folder("patch.txt", "Hello World", "b.txt", "1");
@@ -119,6 +120,7 @@ namespace UpdateNET.Tests
             if (broken == "signature") package[0] = (byte)'X';
             if (broken == "version") package[3] = 3;
             if (broken == "size") package.Add(0);
+            if (broken == "truncated") package = new List<byte>(Dat.Package(package.GetRange(14, 11).ToArray()));
             string[] temps = Updater.TempFiles();
 
             List<string> messages = Updater.Run(package.ToArray());

@@ -35,8 +35,15 @@ namespace UpdateNET.Tests
             bool offUIThread = false;
             Timer timer = new Timer();
             timer.Interval = 50;
+            DateTime deadline = DateTime.Now.AddMinutes(1);
             timer.Tick += delegate
             {
+                // 1 分で終わらないときは止めます
+                if (deadline < DateTime.Now)
+                {
+                    messages.Add("timeout");
+                    Application.ExitThread();
+                }
                 foreach (Form form in new ArrayList(Application.OpenForms))
                 {
                     if (answered.Contains(form) || !form.Visible)
