@@ -4,7 +4,7 @@ using Xunit;
 
 namespace UpdateNET.Tests
 {
-    // J7 Utility.FileUtil の公開メソッド
+    // Utility.FileUtil の公開メソッド
     public class FileUtilTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UpdateNET.Tests
 {
-    // J3〜J6 辞退、中止、不明なバージョン、壊れたファイル、実行中の確認
+    // 辞退、中止、不明なバージョン、壊れたファイル、実行中の確認
     public class RefusalTests
     {
         private static byte[] Patch(string target, params byte[][] operations)

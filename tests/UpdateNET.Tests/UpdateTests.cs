@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UpdateNET.Tests
 {
-    // J1、J2 アップデートの適用とフォルダの推奨
+    // アップデートの適用とフォルダの推奨
     public class UpdateTests
     {
         // 最新、1 つと 3 つ続きの書き換え、新規作成のファイルを持つコンテンツ
