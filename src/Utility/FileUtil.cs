@@ -242,10 +242,8 @@ namespace Utility
         public static void CalcCheckData(string filePath, out ulong checkSum, out uint crc)
         {
             // 初期化します
-            uint ret = 0;
-
-            crc = ret;
-            checkSum = ret;
+            crc = 0;
+            checkSum = 0;
 
             // ファイルを開きます
             using (BinaryReader br = new BinaryReader(File.OpenRead(filePath)))
