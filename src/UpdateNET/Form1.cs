@@ -381,7 +381,7 @@ namespace UpdateNET
             if (File.Exists(srcFilePath))
             {
                 // コンテンツが終わるまでループします
-                using (BinaryReader br2 = new BinaryReader(File.OpenRead(srcFilePath)))
+                using (BinaryReader srcBr = new BinaryReader(File.OpenRead(srcFilePath)))
                 {
                     while (br.BaseStream.Position < contentEndPos)
                     {
@@ -430,7 +430,7 @@ namespace UpdateNET
                                     long copySize = br.ReadInt64();
 
                                     // アップデートファイルへディスパッチします
-                                    if (false == CopyBinary(br2, srcPos, bw, copySize))
+                                    if (false == CopyBinary(srcBr, srcPos, bw, copySize))
                                     {
                                         // アップデートファイルの読み込みに失敗したとき
                                         // ファイルを閉じます
@@ -459,7 +459,7 @@ namespace UpdateNET
             else
             {
                 // 新規作成データのとき
-                if (0 == br.ReadByte())
+                if (UpdateDataType.New == (UpdateDataType)br.ReadByte())
                 {
                     // 新規ファイルを作成します
                     while (br.BaseStream.Position < contentEndPos)
@@ -767,14 +767,14 @@ namespace UpdateNET
                         }
 
                         // レジストリを検索します
-                        RegistryKey registory = rootRegistry.OpenSubKey(
+                        RegistryKey registry = rootRegistry.OpenSubKey(
                             registryPath.Substring(0, lastRankIndex));
 
                         // レジストリが見つかったとき
-                        if (registory != null)
+                        if (registry != null)
                         {
                             // レジストリ値を取得します
-                            object value = registory.GetValue(
+                            object value = registry.GetValue(
                                 registryPath.Substring(lastRankIndex + 1), String.Empty);
 
                             // 文字列であるとき
@@ -785,7 +785,7 @@ namespace UpdateNET
                             }
 
                             // レジストリを閉じます
-                            registory.Close();
+                            registry.Close();
                         }
                         break;
                     }
@@ -828,7 +828,7 @@ namespace UpdateNET
         private string OpenSelectFolderForm(SelectFolderForm selectFolderForm)
         {
             // フォームをモーダルで開きOKのとき
-            if (selectFolderForm.ShowDialog((IWin32Window)this) == DialogResult.OK)
+            if (selectFolderForm.ShowDialog(this) == DialogResult.OK)
             {
                 // フォルダパスを返します
                 return selectFolderForm.FolderPath;
